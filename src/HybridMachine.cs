@@ -9,7 +9,6 @@ using ValviVik.ATR.MachineManagement.MachineSpecificBL;
 using System.Collections;
 using System.Linq;
 using ValviVik.ATR.Hardware.Hardware;
-using ValviVik.ATR.MachineManagement.CheckForUpdates;
 
 namespace HybridRFIDWeighStation {
   [FriendlyName("Hybrid Accucab/Weigh Station")]
