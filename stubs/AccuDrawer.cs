@@ -1,4 +1,4 @@
-// Stand-in for the RFID drawer cabinet's library: its controller and the machine that turns tag reads into transactions.
+// Stand-in for the RFID drawer cabinet's library: its controller and machine.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -15,7 +15,6 @@ namespace AccuDrawerCAHardware {
     public void Initialize() { MachineManager.OnLogEvent(this, "started"); }
     public void Dispose() { MachineManager.OnLogEvent(this, "stopped"); }
     public void Unlock() { MachineManager.OnLogEvent(this, "unlocked"); }
-    // Where a person shuts the door.
     public void CloseDoor() { DoorClosed?.Invoke(this, EventArgs.Empty); }
   }
 

@@ -1,12 +1,12 @@
-// Stand-in for the devices: the RFID reader, lock and door switch of the cabinet, simulated by DummyHardware.
+// Stand-in for the devices: RFID reader, lock and door switch, simulated by DummyHardware.
 using System;
 using System.Collections.Generic;
 using ValviVik.ATR.MachineManagement;
 
 namespace ValviVik.ATR.Hardware {
   public class RFIDTagInfo {
-    public string Rfid { get; set; }
-    public int Rssi { get; set; }
+    public string Rfid;
+    public int Rssi;
   }
   public interface IRFIDTagReader { IList<RFIDTagInfo> ReadTags(); }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the host's machine-management API (the host program can't be had): the types the plug-in names, and a log on the console.
+// Stand-in for the host's machine-management API: the types the plug-in names, and a log on the console.
 using System;
 using System.Collections.Generic;
 using ValviVik.ATR.Hardware;
@@ -13,11 +13,8 @@ namespace ValviVik.ATR.MachineManagement {
   public delegate void ReceiveReporter(string bin, bool success);
 
   public class PassiveIssueObject {
-    public int Crib { get; set; }
-    public string CribBin { get; set; }
-    public string Rfid { get; set; }
-    // Taken when above 0, returned when below.
-    public int Quantity { get; set; }
+    public int Crib, Quantity; // Quantity: taken when above 0, returned when below
+    public string CribBin, Rfid;
     public override string ToString() { return string.Format("crib {0} bin {1} rfid {2} quantity {3}", Crib, CribBin, Rfid, Quantity); }
   }
 
@@ -40,9 +37,9 @@ namespace ValviVik.ATR.MachineManagement {
 }
 
 namespace ValviVik.ATR.MachineManagement.Hardware {
-  public class TagEventArgs : EventArgs { public RFIDTagInfo Tag { get; set; } }
+  public class TagEventArgs : EventArgs { public RFIDTagInfo Tag; }
   public class DiscoveryEventArgs : TagEventArgs { }
-  public class RescanEventArgs : EventArgs { public IList<RFIDTagInfo> Added { get; set; } public IList<RFIDTagInfo> Removed { get; set; } }
+  public class RescanEventArgs : EventArgs { public IList<RFIDTagInfo> Added, Removed; }
 }
 
 namespace ValviVik.ATR.MachineManagement.MachineSpecificBL {

@@ -1,4 +1,4 @@
-// Stand-in for the weigh station's library: its scales, the machine that turns weight changes into transactions, and the scale diagnostics control.
+// Stand-in for the weigh station's library: scales, machine and scale diagnostics control.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -125,12 +125,12 @@ namespace WeighStationMachine {
 namespace WeighStationMachine.ScaleDiagnostics {
   public class TabbedScaleUtilities : UserControl {
     public TabbedScaleUtilities() {
-      var answer = new Label { Dock = DockStyle.Bottom, Height = 40 };
+      var answer = new Label { Dock = DockStyle.Bottom };
       Func<IAnalyzeScalePerformance> scales = () => MachineManager.GlobalManager.ClientMachine as IAnalyzeScalePerformance;
-      var zero = new Button { Text = "Zero all scales", Width = 150 };
+      var zero = new Button { Text = "Zero all" };
       zero.Click += (s, e) => answer.Text = scales().ZeroAllScales();
-      var bin = new TextBox { Width = 150 };
-      var unitWeight = new TextBox { Top = 30, Width = 150 };
+      var bin = new TextBox();
+      var unitWeight = new TextBox { Top = 30 };
       var test = new Button { Text = "Test", Top = 60 };
       test.Click += (s, e) => {
         double unit;
