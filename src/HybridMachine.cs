@@ -126,8 +126,9 @@ namespace HybridRFIDWeighStation {
     #region IPassiveIssue Members
     public bool BeginIssue() {
       _alreadyIssued = false;
-      // Scan is attached here and detached in _accudrawer_EndIssue; unlike EndIssue it is not
-      // removed first, so calling BeginIssue again before the drawer ends adds a second handler.
+      // Scan is attached here and detached in _accudrawer_EndIssue; removed first, like EndIssue,
+      // so calling BeginIssue again before the drawer ends keeps a single handler.
+      _accudrawer.Scan -= _accudrawer_Scan;
       _accudrawer.Scan += new Action<IPassiveIssue, TimeSpan>(_accudrawer_Scan);
       _weighStationDone = false;
       _accudrawerDone = false;

@@ -60,4 +60,15 @@ public class HybridMachineTests {
     Assert.Equal(new[] { "5:E1:1 5:" + ScaleBin + ":2" }, ended);
     Assert.Equal(1, scans);
   }
+
+  [Fact]
+  public void RefusedBeginIssueKeepsOneScanHandler() {
+    var machine = Make("E1:60");
+    var scans = 0;
+    machine.Scan += (m, time) => scans++;
+    Assert.True(machine.BeginIssue());
+    Assert.False(machine.BeginIssue());
+    CloseDoor(machine);
+    Assert.Equal(1, scans);
+  }
 }
