@@ -4,13 +4,11 @@ using ValviVik.ATR.MachineManagement;
 namespace HybridRFIDWeighStation {
   // The shared cabinet hardware, started before either sub-machine.
   public class HybridMachineInterface : IMachineHardwareInterface {
-    AccuDrawerHardwareInterface _accudrawerInterface;
+    AccuDrawerHardwareInterface _cabinet;
 
-    public HybridMachineInterface(AccuDrawerHardwareInterface accudrawerInterface) {
-      _accudrawerInterface = accudrawerInterface;
-    }
+    public HybridMachineInterface(AccuDrawerHardwareInterface cabinet) { _cabinet = cabinet; }
 
-    public void Initialize() { _accudrawerInterface.Initialize(); }
-    public void Dispose() { _accudrawerInterface.Dispose(); }
+    public void Initialize() { _cabinet.Initialize(); }
+    public void Dispose() { _cabinet.Dispose(); }
   }
 }

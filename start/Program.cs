@@ -1,4 +1,4 @@
-// The start: does the host's part, making the HybridMachine and handing it one command a line.
+// The start: the host's part, one command a line.
 using System;
 using System.Linq;
 using System.Windows.Forms;
@@ -11,17 +11,15 @@ using ValviVik.ATR.MachineManagement;
 using ValviVik.ATR.MachineManagement.MachineSpecificBL;
 
 static class Program {
-  const string Usage = "commands: begin|close|end|tag RFID RSSI|untag RFID|weigh BIN GRAMS|adjust BIN QTY|receive BIN..|count BIN|tags|remove RFID|clear"
-    + "|threshold N|harvest|discover|assign on/off|domestic RFID|flush|status|perf BIN UNITWEIGHT|zero|scalebin ID CH|sync|diag|quit";
-
-  static RFIDTagInfo Tag(string rfid, string rssi) { return new RFIDTagInfo { Rfid = rfid, Rssi = int.Parse(rssi) }; }
+  const string Usage = "commands: begin|close|end|tag ID RSSI|untag ID|weigh BIN G|adjust BIN N|receive BIN..|count BIN|tags|remove ID|clear"
+    + "|threshold N|harvest|discover|assign on/off|domestic ID|flush|status|perf BIN UNIT|zero|scalebin ID CH|sync|diag|quit";
 
   static void Main(string[] args) {
     if(args.Length == 0) { Console.WriteLine("usage: Start.exe CRIB [RFID:RSSI ...]"); return; }
     var machine = new HybridMachine();
     MachineManager.GlobalManager.ClientMachine = machine;
     var reader = new DummyHardware();
-    reader.Tags.AddRange(args.Skip(1).Select(a => a.Split(':')).Select(p => Tag(p[0], p[1])));
+    reader.Tags.AddRange(args.Skip(1).Select(a => a.Split(':')).Select(p => new RFIDTagInfo { Rfid = p[0], Rssi = int.Parse(p[1]) }));
     machine.TagReader = reader;
     machine.Crib = int.Parse(args[0]);
     machine.EndIssue += (m, transactions) => {
@@ -51,7 +49,7 @@ static class Program {
       case "begin": return m.BeginIssue();
       case "close": ((AccuDrawerHardwareInterface)m.WeighStationInterface.Switch).CloseDoor(); break;
       case "end": ((IWeighStation)m).OnEndIssue(); break;
-      case "tag": reader.Tags.Add(Tag(w[1], w[2])); break;
+      case "tag": reader.Tags.Add(new RFIDTagInfo { Rfid = w[1], Rssi = int.Parse(w[2]) }); break;
       case "untag": return reader.Tags.RemoveAll(t => t.Rfid == w[1]);
       case "weigh": m.OnWeightAdded(w[1], double.Parse(w[2])); break;
       case "adjust": return m.Adjust(w[1], int.Parse(w[2]));
@@ -67,19 +65,13 @@ static class Program {
       case "domestic": m.AddToDomestic(w[1]); break;
       case "flush": m.FlushDomestic(); break;
       case "status":
-        return string.Format("crib {0}, crib type {1}, issue mode {2}, power save {3}, assign mode {4}, harvest taken {5}",
-          m.Crib, m.CribType, m.MachineIssueMode, m.UsingPowerSave, m.AssignMode, m.InitialHarvestTaken);
+        return string.Join(" ", m.Crib, m.CribType, m.MachineIssueMode, "powersave", m.UsingPowerSave, "assign", m.AssignMode, "harvest", m.InitialHarvestTaken);
       case "perf": return m.GetScalePerformance(w[1], double.Parse(w[2]));
       case "zero": return m.ZeroAllScales();
       case "scalebin": return m.GetCribBin(w[1], int.Parse(w[2]));
       case "sync": ATRLiteManager.Global.Sync(); break;
       case "diag":
-        var form = new Form { Text = m.ConfigTitle };
-        var control = (Control)Activator.CreateInstance(m.ControlType);
-        control.Dock = DockStyle.Fill;
-        form.Controls.Add(control);
-        form.Controls.Add(new Label { Text = m.ConfigDescription, Dock = DockStyle.Top });
-        form.ShowDialog();
+        new Form { Text = m.ConfigTitle, Controls = { (Control)Activator.CreateInstance(m.ControlType) } }.ShowDialog();
         break;
       default: return Usage;
     }

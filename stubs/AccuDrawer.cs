@@ -23,11 +23,10 @@ namespace AccuDrawerCAHardware {
     HashSet<string> _domestic = new HashSet<string>();
     bool _issueOpen;
 
-    public IMachineHardwareInterface HardwareInterface { get; } = new AccuDrawerHardwareInterface();
+    public AccuDrawerHardwareInterface HardwareInterface { get; } = new AccuDrawerHardwareInterface();
     public IRFIDTagReader TagReader { get; set; }
     public int Crib { get; set; }
-    // The least Rssi a read tag needs.
-    public int Threshold { get; set; }
+    public int Threshold { get; set; } // the least Rssi a read tag needs
     public bool InitialHarvestTaken { get; set; }
     public bool AssignMode { get; set; }
     public bool UsingPowerSave { get { return !_issueOpen; } }
@@ -40,15 +39,15 @@ namespace AccuDrawerCAHardware {
     public event ReceiveReporter Received;
 
     public void Initialize() {
-      ((IDoorSwitch)HardwareInterface).DoorClosed += OnDoorClosed;
+      HardwareInterface.DoorClosed += OnDoorClosed;
       Rescan();
     }
 
-    public void Dispose() { ((IDoorSwitch)HardwareInterface).DoorClosed -= OnDoorClosed; }
+    public void Dispose() { HardwareInterface.DoorClosed -= OnDoorClosed; }
 
     public bool BeginIssue() {
       if(TagReader == null) { return false; }
-      ((AccuDrawerHardwareInterface)HardwareInterface).Unlock();
+      HardwareInterface.Unlock();
       _issueOpen = true;
       return true;
     }

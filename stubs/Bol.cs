@@ -1,4 +1,4 @@
-// Stand-in for the host's sync and upload: the ATR server can't be had, so an upload is written to the log.
+// Stand-in for the host's sync and upload: an upload is written to the log.
 using System;
 using System.Collections.Generic;
 using ValviVik.ATR.MachineManagement;

@@ -1,4 +1,4 @@
-// Stand-in for the devices: RFID reader, lock and door switch, simulated by DummyHardware.
+// Stand-in for the devices; DummyHardware simulates the cabinet.
 using System;
 using System.Collections.Generic;
 using ValviVik.ATR.MachineManagement;

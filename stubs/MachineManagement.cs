@@ -1,4 +1,4 @@
-// Stand-in for the host's machine-management API: the types the plug-in names, and a log on the console.
+// Stand-in for the host's machine-management API; logs to the console.
 using System;
 using System.Collections.Generic;
 using ValviVik.ATR.Hardware;
@@ -13,7 +13,7 @@ namespace ValviVik.ATR.MachineManagement {
   public delegate void ReceiveReporter(string bin, bool success);
 
   public class PassiveIssueObject {
-    public int Crib, Quantity; // Quantity: taken when above 0, returned when below
+    public int Crib, Quantity; // Quantity: taken > 0, returned < 0
     public string CribBin, Rfid;
     public override string ToString() { return string.Format("crib {0} bin {1} rfid {2} quantity {3}", Crib, CribBin, Rfid, Quantity); }
   }

@@ -1,4 +1,4 @@
-// Stand-in for the weigh station's library: scales, machine and scale diagnostics control.
+// Stand-in for the weigh station's library and its scale diagnostics.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,7 +16,7 @@ namespace WeighStationMachine {
     public void Initialize() { }
     public void Dispose() { }
 
-    // A scale bin is crib-module-S<channel>-position: gives the module and the channel, else "" and -1.
+    // crib-module-S<channel>-position gives the module and channel, anything else "" and -1.
     public static void ParseCribBin(string cribBin, out string machineName, out int ch) {
       var p = cribBin.Split('-');
       machineName = "";
@@ -46,8 +46,7 @@ namespace WeighStationMachine {
     void OnDoorClosed(object sender, EventArgs e) { OnEndIssue(); }
 
     double Reading(string cribBin) {
-      double grams;
-      Scales.Weights.TryGetValue(cribBin, out grams);
+      Scales.Weights.TryGetValue(cribBin, out var grams);
       return grams;
     }
 
@@ -63,8 +62,7 @@ namespace WeighStationMachine {
     }
 
     public int GetMeasuredBinQuantity(string cribBin) {
-      double unit;
-      return _unitWeights.TryGetValue(cribBin, out unit) ? (int)Math.Round(Reading(cribBin) / unit) : -1;
+      return _unitWeights.TryGetValue(cribBin, out var unit) ? (int)Math.Round(Reading(cribBin) / unit) : -1;
     }
 
     public bool BeginIssue() {
@@ -79,8 +77,7 @@ namespace WeighStationMachine {
       Scales.LockMechanism.Lock();
       var transactions = new List<PassiveIssueObject>();
       foreach(var bin in _unitWeights.Keys) {
-        double before;
-        _issueStart.TryGetValue(bin, out before);
+        _issueStart.TryGetValue(bin, out var before);
         var units = (before - Reading(bin)) / _unitWeights[bin];
         var quantity = (int)Math.Round(units);
         if(quantity != 0 || (CreateTransOnAllWeightChange && units != 0)) {
@@ -93,9 +90,7 @@ namespace WeighStationMachine {
 
     public void Receive(List<string> bins, ReceiveModes mode) {
       foreach(var bin in bins) {
-        string machineName;
-        int ch;
-        WeighStationMachineInterface.ParseCribBin(bin, out machineName, out ch);
+        WeighStationMachineInterface.ParseCribBin(bin, out var machineName, out var ch);
         Received?.Invoke(bin, ch != -1 && Scales.Weights.ContainsKey(bin));
       }
     }
@@ -108,14 +103,12 @@ namespace WeighStationMachine {
     public string GetScalePerformance(string cribbin, double UnitWeight) {
       if(!Scales.Weights.ContainsKey(cribbin)) { return "no scale at " + cribbin; }
       if(UnitWeight <= 0) { return "unit weight must be above 0"; }
-      return string.Format("{0}: {1} g, {2:0.##} pieces", cribbin, Reading(cribbin), Reading(cribbin) / UnitWeight);
+      return string.Format("{0} g, {1:0.##} pieces", Reading(cribbin), Reading(cribbin) / UnitWeight);
     }
 
     public string GetCribBin(string id, int ch) {
       return Scales.Weights.Keys.FirstOrDefault(bin => {
-        string machineName;
-        int channel;
-        WeighStationMachineInterface.ParseCribBin(bin, out machineName, out channel);
+        WeighStationMachineInterface.ParseCribBin(bin, out var machineName, out var channel);
         return machineName == id && channel == ch;
       }) ?? "";
     }
@@ -126,24 +119,18 @@ namespace WeighStationMachine.ScaleDiagnostics {
   public class TabbedScaleUtilities : UserControl {
     public TabbedScaleUtilities() {
       var answer = new Label { Dock = DockStyle.Bottom };
-      Func<IAnalyzeScalePerformance> scales = () => MachineManager.GlobalManager.ClientMachine as IAnalyzeScalePerformance;
+      var scales = MachineManager.GlobalManager.ClientMachine as IAnalyzeScalePerformance;
       var zero = new Button { Text = "Zero all" };
-      zero.Click += (s, e) => answer.Text = scales().ZeroAllScales();
+      zero.Click += (s, e) => answer.Text = scales.ZeroAllScales();
       var bin = new TextBox();
-      var unitWeight = new TextBox { Top = 30 };
+      var unitWeight = new NumericUpDown { Top = 30, DecimalPlaces = 2 };
       var test = new Button { Text = "Test", Top = 60 };
-      test.Click += (s, e) => {
-        double unit;
-        double.TryParse(unitWeight.Text, out unit);
-        answer.Text = scales().GetScalePerformance(bin.Text, unit);
-      };
-      var tabs = new TabControl { Dock = DockStyle.Fill };
-      tabs.TabPages.Add(new TabPage("Calibrate"));
+      test.Click += (s, e) => answer.Text = scales.GetScalePerformance(bin.Text, (double)unitWeight.Value);
+      var tabs = new TabControl { Dock = DockStyle.Fill, TabPages = { new TabPage("Calibrate"), new TabPage("Test") } };
       tabs.TabPages[0].Controls.Add(zero);
-      tabs.TabPages.Add(new TabPage("Test"));
       tabs.TabPages[1].Controls.AddRange(new Control[] { bin, unitWeight, test });
-      Controls.Add(tabs);
-      Controls.Add(answer);
+      Controls.AddRange(new Control[] { tabs, answer });
+      Dock = DockStyle.Fill;
     }
   }
 }
