@@ -6,7 +6,6 @@ using WeighStationMachine;
 using ValviVik.ATR.Hardware;
 using AccuDrawerCAHardware;
 using ValviVik.ATR.MachineManagement.MachineSpecificBL;
-using System.Collections;
 using System.Linq;
 using ValviVik.ATR.Hardware.Hardware;
 
