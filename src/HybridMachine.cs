@@ -20,10 +20,10 @@ namespace HybridRFIDWeighStation {
     public HybridMachine() {
       var accudrawerHardware = new DummyHardware();
       _accudrawer = new AccuDrawerMachine();
-      _accudrawer.RescanResults += new EventHandler<RescanEventArgs>(_accudrawer_RescanResults);
-      _accudrawer.DiscoveryReport += new EventHandler<DiscoveryEventArgs>(OnDiscoveryReport);
+      _accudrawer.RescanResults += _accudrawer_RescanResults;
+      _accudrawer.DiscoveryReport += OnDiscoveryReport;
       _weighStation = new WeighStation();
-      _weighStation.WeightAdded += new Action<string, double>(_weighStation_WeightAdded);
+      _weighStation.WeightAdded += _weighStation_WeightAdded;
 
       (_weighStation.HardwareInterface as WeighStationMachineInterface).LockMechanism = accudrawerHardware;
       (_weighStation.HardwareInterface as WeighStationMachineInterface).Switch = _accudrawer.HardwareInterface as IDoorSwitch;
@@ -82,7 +82,7 @@ namespace HybridRFIDWeighStation {
     /// </summary>
     public void Initialize() {
       _hardwareInterface.Initialize();
-      _accudrawer.TagAdded += new EventHandler<TagEventArgs>(_accudrawer_TagAdded);
+      _accudrawer.TagAdded += _accudrawer_TagAdded;
       _accudrawer.Initialize();
       _weighStation.Initialize();
     }
@@ -128,7 +128,7 @@ namespace HybridRFIDWeighStation {
       // Scan is attached here and detached in _accudrawer_EndIssue; removed first, like EndIssue,
       // so calling BeginIssue again before the drawer ends keeps a single handler.
       _accudrawer.Scan -= _accudrawer_Scan;
-      _accudrawer.Scan += new Action<IPassiveIssue, TimeSpan>(_accudrawer_Scan);
+      _accudrawer.Scan += _accudrawer_Scan;
       _weighStationDone = false;
       _accudrawerDone = false;
       _issues = new List<PassiveIssueObject>();
@@ -137,7 +137,7 @@ namespace HybridRFIDWeighStation {
       // report.
       _accudrawer.EndIssue -= _accudrawer_EndIssue;
       _weighStation.EndIssue -= _weighStation_EndIssue;
-      _accudrawer.EndIssue += new Action<IPassiveIssue, IList<PassiveIssueObject>>(_accudrawer_EndIssue);
+      _accudrawer.EndIssue += _accudrawer_EndIssue;
       _weighStation.EndIssue += _weighStation_EndIssue;
       // Both sub-machines must start; the && means the drawer issue is not begun at all if the
       // weigh station returns false.
@@ -232,8 +232,8 @@ namespace HybridRFIDWeighStation {
     /// forwarded to Received only while this method runs.
     /// </summary>
     public void Receive(List<string> bins, ReceiveModes mode) {
-      _accudrawer.Received += new ReceiveReporter(OnReceive);
-      _weighStation.Received += new ReceiveReporter(OnReceive);
+      _accudrawer.Received += OnReceive;
+      _weighStation.Received += OnReceive;
 
       // Each bin is sent to exactly one sub-machine; either list may be empty.
       var scaleBins = new List<string>(bins.Where(o => IsScaleBin(o)));
