@@ -35,8 +35,8 @@ namespace HybridRFIDWeighStation {
       ValviVik.ATR.BOL.ATRLiteManager.Global.Syncing += Global_Syncing;
     }
 
-    void _weighStation_WeightAdded(string arg1, double arg2) {
-      if(WeightAdded != null) { WeightAdded(arg1, arg2); }
+    void _weighStation_WeightAdded(string cribBin, double weight) {
+      if(WeightAdded != null) { WeightAdded(cribBin, weight); }
     }
 
     void _accudrawer_RescanResults(object sender, RescanEventArgs e) {
@@ -46,8 +46,8 @@ namespace HybridRFIDWeighStation {
     /// <summary>
     /// Supplies an upload action only in the Sending state; the other states get null.
     /// </summary>
-    static Action Global_Syncing(ValviVik.ATR.BOL.ATRLiteManager arg1, ValviVik.ATR.BOL.ATRLiteManager.SyncState arg2) {
-      if(arg2 == ValviVik.ATR.BOL.ATRLiteManager.SyncState.Sending) {
+    static Action Global_Syncing(ValviVik.ATR.BOL.ATRLiteManager manager, ValviVik.ATR.BOL.ATRLiteManager.SyncState state) {
+      if(state == ValviVik.ATR.BOL.ATRLiteManager.SyncState.Sending) {
         return CustomUploader;
       }
       return null;
@@ -144,21 +144,21 @@ namespace HybridRFIDWeighStation {
       return (_weighStation.BeginIssue() && _accudrawer.BeginIssue());
     }
 
-    void _weighStation_EndIssue(IPassiveIssue arg1, IList<PassiveIssueObject> arg2) {
+    void _weighStation_EndIssue(IPassiveIssue sender, IList<PassiveIssueObject> issues) {
       // Both sub-machines may end their issue on different threads; the lock keeps AddRange, the
       // done flags and the both-done check in one step so the event is neither lost nor doubled.
       lock(_endIssueSyncObj) {
-        _issues.AddRange(arg2);
+        _issues.AddRange(issues);
         _weighStationDone = true;
         MachineManager.OnLogEvent(this, "Weigh Station EndIssue");
         OnEndIssue();
       }
     }
 
-    void _accudrawer_EndIssue(IPassiveIssue arg1, IList<PassiveIssueObject> arg2) {
+    void _accudrawer_EndIssue(IPassiveIssue sender, IList<PassiveIssueObject> issues) {
       _accudrawer.Scan -= _accudrawer_Scan;
       lock (_endIssueSyncObj) {
-        _issues.AddRange(arg2);
+        _issues.AddRange(issues);
         _accudrawerDone = true;
         MachineManager.OnLogEvent(this, "AccuCab EndIssue");
         OnEndIssue();
@@ -197,9 +197,9 @@ namespace HybridRFIDWeighStation {
       }
     }
 
-    void _accudrawer_Scan(IPassiveIssue arg1, TimeSpan arg2) {
+    void _accudrawer_Scan(IPassiveIssue sender, TimeSpan duration) {
       if(Scan != null) {
-        Scan(this, arg2);
+        Scan(this, duration);
       }
     }
 
@@ -251,9 +251,9 @@ namespace HybridRFIDWeighStation {
     /// bin goes to the drawer.
     /// </summary>
     bool IsScaleBin(string cribBin) {
-      var p = cribBin.Split('-');
-      if(p.Length <= 3) { return false; }
-      var binStr = p[2];
+      var parts = cribBin.Split('-');
+      if(parts.Length <= 3) { return false; }
+      var binStr = parts[2];
       return binStr.StartsWith("S", StringComparison.CurrentCultureIgnoreCase) && binStr.Length == 5;
     }
 
