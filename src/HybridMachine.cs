@@ -70,7 +70,7 @@ namespace HybridRFIDWeighStation {
     public WeighStationMachineInterface WeighStationInterface {
       get {
         if(_weighStation != null) {
-          return ((MachineManager.GlobalManager.ClientMachine as HybridMachine)._weighStation.HardwareInterface as WeighStationMachineInterface);
+          return (MachineManager.GlobalManager.ClientMachine as HybridMachine)._weighStation.HardwareInterface as WeighStationMachineInterface;
         }
         return null;
       }
@@ -141,7 +141,7 @@ namespace HybridRFIDWeighStation {
       _weighStation.EndIssue += _weighStation_EndIssue;
       // Both sub-machines must start; the && means the drawer issue is not begun at all if the
       // weigh station returns false.
-      return (_weighStation.BeginIssue() && _accudrawer.BeginIssue());
+      return _weighStation.BeginIssue() && _accudrawer.BeginIssue();
     }
 
     void _weighStation_EndIssue(IPassiveIssue sender, IList<PassiveIssueObject> issues) {
@@ -287,7 +287,7 @@ namespace HybridRFIDWeighStation {
     }
 
     public Type ControlType {
-      get { return (typeof(WeighStationMachine.ScaleDiagnostics.TabbedScaleUtilities)); }
+      get { return typeof(WeighStationMachine.ScaleDiagnostics.TabbedScaleUtilities); }
     }
 
     #endregion
